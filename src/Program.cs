@@ -6,7 +6,6 @@ using Newtonsoft.Json.Linq;
 using IronPython;
 using IronPython.Hosting;
 using Microsoft.Scripting.Hosting;
-using System.Runtime.Remoting.Messaging;
 
 namespace AlviZa
 {
@@ -165,7 +164,7 @@ namespace AlviZa
                                 for (int a = 0; a < 5; a++)
                                 {
                                     double start = (double)json["start"][a];
-                                    double last = 0;
+                                    double last = start;
                                     pos[0][a] = start;
                                     for (int t = 1; t <= (int)json["time"]; t++)
                                     {
@@ -209,6 +208,10 @@ namespace AlviZa
                                 // 0..200. This way each tick only tests about depth conditions per
                                 // level instead of one per tick.
                                 int depth = (int)(Math.Pow((int)json["time"], 0.2) + 1);
+                                if (Directory.Exists("visual/output/" + input))
+                                {
+                                    Directory.Delete("visual/output/" + input, true);
+                                }
                                 Directory.CreateDirectory("visual/output/" + input);
                                 string output = input;
                                 // Relative mode writes ~ offsets executed at the entity selector
@@ -229,9 +232,8 @@ namespace AlviZa
                                             fw?.Flush();
                                             fw?.Close();
                                             count++;
-                                            // Files are opened in Append mode, so a file that
-                                            // already exists keeps its old lines and the new ones
-                                            // are added after them.
+                                            // The output folder was emptied above, so each file
+                                            // holds only this run's lines.
                                             fs = new FileStream("visual/output/" + output + "/0_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                                             fw = new StreamWriter(fs);
                                         }
@@ -473,9 +475,10 @@ namespace AlviZa
                             {
                                 Console.ForegroundColor = ConsoleColor.Red;
                                 // Missing JSON keys surface as NullReferenceException from the
-                                // indexers, so that type is reported as a format error. Everything
-                                // else shows the exception message.
-                                if (e.GetType() == typeof(NullReferenceException))
+                                // indexers, or as ArgumentNullException from the casts and ToList,
+                                // so both are reported as a format error. Everything else shows
+                                // the exception message.
+                                if (e.GetType() == typeof(NullReferenceException) || e.GetType() == typeof(ArgumentNullException))
                                 {
                                     Console.WriteLine("JSON格式错误");
                                 }
