@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Globalization;
 using Newtonsoft.Json.Linq;
 using IronPython;
 using IronPython.Hosting;
@@ -94,11 +95,24 @@ namespace AlviZa
                             string name = Console.ReadLine();
                             Console.ForegroundColor = ConsoleColor.Yellow;
                             pyEngine = Python.CreateEngine();
-                            dynamic engine = pyEngine.ExecuteFile("visual/funcs/" + name + ".py");
-                            Console.WriteLine(engine.func(50d, 80d, 72d, 10d));
+                            try
+                            {
+                                dynamic engine = pyEngine.ExecuteFile("visual/funcs/" + name + ".py");
+                                Console.WriteLine(engine.func(50d, 80d, 72d, 10d));
+                            }
+                            catch (Exception e)
+                            {
+                                // A missing or broken script is reported like a generation
+                                // error, and the prompt returns.
+                                Console.ForegroundColor = ConsoleColor.Red;
+                                Console.WriteLine(e.Message);
+                            }
                             Console.ResetColor();
                             break;
                         }
+                    // End of input, as after Ctrl-D or a piped list of names, ends the program.
+                    case null:
+                        return;
                     // Any other input is treated as the name of visual/<input>.json. The same name
                     // is used for the output folder and the timer score.
                     default:
@@ -237,7 +251,7 @@ namespace AlviZa
                                             fs = new FileStream("visual/output/" + output + "/0_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                                             fw = new StreamWriter(fs);
                                         }
-                                        string cmd = "execute if score $SV_timer_" + output + " SV_timer matches " + i + " at " + path + " run tp @a[tag=SV_ctred] ~" + pos[i][0] + " ~" + pos[i][1] + " ~" + pos[i][2] + " ~" + pos[i][3] + " ~" + pos[i][4];
+                                        string cmd = "execute if score $SV_timer_" + output + " SV_timer matches " + i + " at " + path + " run tp @a[tag=SV_ctred] ~" + Format(pos[i][0]) + " ~" + Format(pos[i][1]) + " ~" + Format(pos[i][2]) + " ~" + Format(pos[i][3]) + " ~" + Format(pos[i][4]);
                                         fw.Write(cmd + "\n");
                                     }
                                     fw.Flush();
@@ -367,7 +381,7 @@ namespace AlviZa
                                         }
                                         // Absolute mode emits the sampled x y z rx ry directly,
                                         // with no anchor.
-                                        string cmd = "execute if score $SV_timer_" + output + " SV_timer matches " + i + " run tp @a[tag=SV_ctred] " + pos[i][0] + " " + pos[i][1] + " " + pos[i][2] + " " + pos[i][3] + " " + pos[i][4];
+                                        string cmd = "execute if score $SV_timer_" + output + " SV_timer matches " + i + " run tp @a[tag=SV_ctred] " + Format(pos[i][0]) + " " + Format(pos[i][1]) + " " + Format(pos[i][2]) + " " + Format(pos[i][3]) + " " + Format(pos[i][4]);
                                         fw.Write(cmd + "\n");
                                     }
                                     fw.Flush();
@@ -513,6 +527,14 @@ namespace AlviZa
             // return value before using it.
             move = default(Move);
             return false;
+        }
+        /// <summary>
+        /// Writes a sampled value for a tp command: a point as the decimal separator in every
+        /// locale, and plain digits rounded to 15 significant figures, never exponent notation.
+        /// </summary>
+        private static string Format(double value)
+        {
+            return value.ToString("0.###############", CultureInfo.InvariantCulture);
         }
     }
 }

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -16,29 +15,37 @@ namespace AlviZa.Tests
     /// </summary>
     public class ProgramTests
     {
+        /// <summary>
+        /// The end of input ends the program at its first prompt.
+        /// </summary>
         [Fact]
         public void StartShowsTitleAndPrompt()
         {
-            string output = Run(Folder(), "Visual generator\n>");
-            Assert.StartsWith("Visual generator\n>", output);
+            string output = Run(Folder());
+            Assert.Equal("Visual generator\n>", output);
         }
 
+        /// <summary>
+        /// A missing script is reported and the prompt returns.
+        /// </summary>
         [Fact]
         public void DebugPrintsScriptResult()
         {
-            string output = Run(Folder(), "54.166666666666664", "/debug", "linear");
+            string output = Run(Folder(), "/debug", "missing", "/debug", "linear");
+            Assert.Contains("Could not find file", output);
             Assert.Contains("54.166666666666664", output);
         }
 
         /// <summary>
         /// A move from tick 0 also starts at the "start" value: z goes 3 to 43 over 40 ticks, so
-        /// tick 1 is 4.
+        /// tick 1 is 4. x goes -0.1 to 0.2 over 3 ticks, and tick 1 is written 0, not in exponent
+        /// notation.
         /// </summary>
         [Fact]
         public void RelativePathWritesOffsetsAtSelector()
         {
-            string folder = Folder(("rel", "{'time': 40, 'relative': true, 'o': '@e[tag=center]', 'start': [0, 0, 3, 0, 0], 'events': [{'by': true, 'time': 0, 'last': 40, 'moves': [{'axis': 'z', 'to': 43, 'func': 'linear'}]}]}"));
-            Assert.Contains("完成", Run(folder, "完成", "rel"));
+            string folder = Folder(("rel", "{'time': 40, 'relative': true, 'o': '@e[tag=center]', 'start': [-0.1, 0, 3, 0, 0], 'events': [{'by': true, 'time': 0, 'last': 40, 'moves': [{'axis': 'z', 'to': 43, 'func': 'linear'}]}, {'by': true, 'time': 0, 'last': 3, 'moves': [{'axis': 'x', 'to': 0.2, 'func': 'linear'}]}]}"));
+            Assert.Contains("完成", Run(folder, "rel"));
             Dictionary<string, string> files = Files(folder, "rel");
             Assert.Contains("execute if score $SV_timer_rel SV_timer matches 1 at @e[tag=center] run tp @a[tag=SV_ctred] ~0 ~0 ~4 ~0 ~0\n", files["0_0.mcfunction"]);
             Assert.Contains("execute if score $SV_timer_rel SV_timer matches 0..2 run function svisual:visual/output/rel/0_0\n", files["1_0.mcfunction"]);
@@ -52,11 +59,11 @@ namespace AlviZa.Tests
         public void AbsolutePathWritesCoordinatesAndRerunReplacesFiles()
         {
             string folder = Folder(("abs", "{'time': 20, 'relative': false, 'o': '', 'start': [1, 2, 3, 4, 5], 'events': [{'by': false, 'time': 0, 'last': 10, 'moves': [{'axis': 'x', 'to': 11, 'func': 'linear'}]}]}"));
-            Run(folder, "完成", "abs");
+            Run(folder, "abs");
             Dictionary<string, string> files = Files(folder, "abs");
             Assert.Contains("execute if score $SV_timer_abs SV_timer matches 5 run tp @a[tag=SV_ctred] 6 2 3 4 5\n", files["0_2.mcfunction"]);
             Assert.Equal("execute if score $SV_timer_abs SV_timer matches 0..31 run function svisual:visual/output/abs/4_0\n" + "execute if score $SV_timer_abs SV_timer matches 32.. run scoreboard players set $SV_timer_abs SV_timer -1\n", files["tick.mcfunction"]);
-            Run(folder, "完成", "abs");
+            Run(folder, "abs");
             Assert.Equal(files, Files(folder, "abs"));
         }
 
@@ -68,7 +75,7 @@ namespace AlviZa.Tests
         public void BadInputIsReportedAndNothingWritten()
         {
             string folder = Folder(("nofunc", "{'time': 10, 'relative': false, 'o': '', 'start': [0, 0, 0, 0, 0], 'events': [{'by': false, 'time': 0, 'last': 5, 'moves': [{'axis': 'x', 'to': 1}]}]}"), ("nolast", "{'time': 10, 'relative': false, 'o': '', 'start': [0, 0, 0, 0, 0], 'events': [{'by': false, 'time': 0, 'moves': []}]}"));
-            string output = Run(folder, "Could not find file", "nofunc", "nolast", "missing");
+            string output = Run(folder, "nofunc", "nolast", "missing");
             Assert.Equal(2, output.Split("JSON格式错误").Length - 1);
             Assert.Contains("Could not find file", output);
             Assert.False(Directory.Exists(Path.Combine(folder, "visual", "output")));
@@ -82,7 +89,7 @@ namespace AlviZa.Tests
         public void AxisHoldsBetweenMovesAndEarlierMoveWinsOverlap()
         {
             string folder = Folder(("rules", "{'time': 30, 'relative': false, 'o': '', 'start': [0, 0, 0, 0, 0], 'events': [{'by': false, 'time': 0, 'last': 10, 'moves': [{'axis': 'x', 'to': 10, 'func': 'linear'}, {'axis': 'y', 'to': 10, 'func': 'linear'}]}, {'by': false, 'time': 5, 'last': 5, 'moves': [{'axis': 'x', 'to': -50, 'func': 'linear'}]}, {'by': false, 'time': 20, 'last': 10, 'moves': [{'axis': 'y', 'to': 0, 'func': 'linear'}]}]}"));
-            Run(folder, "完成", "rules");
+            Run(folder, "rules");
             Dictionary<string, string> files = Files(folder, "rules");
             Assert.Contains("matches 8 run tp @a[tag=SV_ctred] 8 8 0 0 0\n", files["0_4.mcfunction"]);
             Assert.Contains("matches 15 run tp @a[tag=SV_ctred] 10 10 0 0 0\n", files["0_7.mcfunction"]);
@@ -106,11 +113,10 @@ namespace AlviZa.Tests
         }
 
         /// <summary>
-        /// Starts the program in folder, types lines at its prompt and returns what it printed
-        /// once until appears, or after a minute. Standard input stays open, since the prompt loop
-        /// never ends by itself, and the program is then killed.
+        /// Starts the program in folder, types lines at its prompt, ends its input and returns
+        /// what it printed until it exits, or until it is killed after a minute.
         /// </summary>
-        private static string Run(string folder, string until, params string[] lines)
+        private static string Run(string folder, params string[] lines)
         {
             ProcessStartInfo info = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "AlviZa.dll") + "\"");
             info.WorkingDirectory = folder;
@@ -118,36 +124,17 @@ namespace AlviZa.Tests
             info.RedirectStandardOutput = true;
             info.StandardOutputEncoding = Encoding.UTF8;
             using Process process = Process.Start(info);
-            StringBuilder printed = new StringBuilder();
-            Task.Run(() =>
-            {
-                int c;
-                while ((c = process.StandardOutput.Read()) >= 0)
-                {
-                    lock (printed)
-                    {
-                        printed.Append((char)c);
-                    }
-                }
-            });
+            Task<string> output = process.StandardOutput.ReadToEndAsync();
             foreach (string line in lines)
             {
                 process.StandardInput.WriteLine(line);
             }
-            process.StandardInput.Flush();
-            string output = "";
-            DateTime deadline = DateTime.Now.AddMinutes(1);
-            while (!output.Contains(until) && DateTime.Now < deadline)
+            process.StandardInput.Close();
+            if (!process.WaitForExit(60000))
             {
-                Thread.Sleep(50);
-                lock (printed)
-                {
-                    output = printed.ToString();
-                }
+                process.Kill(true);
             }
-            process.Kill(true);
-            process.WaitForExit();
-            return output;
+            return output.Result;
         }
 
         /// <summary>
