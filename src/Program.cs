@@ -56,8 +56,8 @@ namespace AlviZa
             /// Holds the executed Python module. The script must define func(start, to, duration,
             /// elapsed), which is called once per tick while the move is active.
             /// </summary>
-            public dynamic ptfuncs;
-            public Move(string axis, int time, int last, double to, string ptfuncs)
+            public dynamic script;
+            public Move(string axis, int time, int last, double to, string func)
             {
                 this.axis = axis;
                 this.time = time;
@@ -65,7 +65,7 @@ namespace AlviZa
                 this.to = to;
                 // Runs in whatever engine pyEngine holds at construction time. Main replaces the
                 // engine before parsing, so every run loads the scripts into a fresh engine.
-                this.ptfuncs = pyEngine.ExecuteFile("visual/funcs/" + ptfuncs + ".py");
+                this.script = pyEngine.ExecuteFile("visual/funcs/" + func + ".py");
             }
         }
         /// <summary>
@@ -97,8 +97,8 @@ namespace AlviZa
                             pyEngine = Python.CreateEngine();
                             try
                             {
-                                dynamic engine = pyEngine.ExecuteFile("visual/funcs/" + name + ".py");
-                                Console.WriteLine(engine.func(50d, 80d, 72d, 10d));
+                                dynamic script = pyEngine.ExecuteFile("visual/funcs/" + name + ".py");
+                                Console.WriteLine(script.func(50d, 80d, 72d, 10d));
                             }
                             catch (Exception e)
                             {
@@ -141,9 +141,9 @@ namespace AlviZa
                                 {
                                     events.Add(new Event((bool)jsonevent["by"], (int)jsonevent["time"], (int)jsonevent["last"], jsonevent["moves"].ToList()));
                                 }
-                                foreach (var jsonevent in events)
+                                foreach (var entry in events)
                                 {
-                                    foreach (var move in jsonevent.moves)
+                                    foreach (var move in entry.moves)
                                     {
                                         // Axis names other than these five are silently ignored.
                                         switch (move.axis)
@@ -178,7 +178,7 @@ namespace AlviZa
                                 for (int a = 0; a < 5; a++)
                                 {
                                     double start = (double)json["start"][a];
-                                    double last = start;
+                                    double moveStart = start;
                                     pos[0][a] = start;
                                     for (int t = 1; t <= (int)json["time"]; t++)
                                     {
@@ -188,12 +188,12 @@ namespace AlviZa
                                         if (HasMove(t, out Move move, a))
                                         {
                                             // On a move's first tick, the value reached so far is
-                                            // latched into last. This becomes the start value for
+                                            // latched into moveStart. It becomes the start value for
                                             // the whole interpolation, and the position holds for
                                             // that tick.
                                             if (move.time == t)
                                             {
-                                                last = pos[t - 1][a];
+                                                moveStart = pos[t - 1][a];
                                                 pos[t][a] = pos[t - 1][a];
                                             }
                                             else
@@ -202,7 +202,7 @@ namespace AlviZa
                                                 // script that returns to when elapsed == duration
                                                 // ends exactly on the target. Example: time 20, last
                                                 // 10 calls func for ticks 21..30 with elapsed 1..10.
-                                                pos[t][a] = move.ptfuncs.func(last, move.to, (double)move.last, t - move.time);
+                                                pos[t][a] = move.script.func(moveStart, move.to, (double)move.last, t - move.time);
                                             }
                                         }
                                         else
@@ -233,7 +233,7 @@ namespace AlviZa
                                 // coordinates and angles.
                                 if ((bool)json["relative"])
                                 {
-                                    string path = json["o"].ToString();
+                                    string selector = json["o"].ToString();
                                     int count = -1;
                                     FileStream fs;
                                     StreamWriter fw = null;
@@ -251,7 +251,7 @@ namespace AlviZa
                                             fs = new FileStream("visual/output/" + output + "/0_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                                             fw = new StreamWriter(fs);
                                         }
-                                        string cmd = "execute if score $SV_timer_" + output + " SV_timer matches " + i + " at " + path + " run tp @a[tag=SV_ctred] ~" + Format(pos[i][0]) + " ~" + Format(pos[i][1]) + " ~" + Format(pos[i][2]) + " ~" + Format(pos[i][3]) + " ~" + Format(pos[i][4]);
+                                        string cmd = "execute if score $SV_timer_" + output + " SV_timer matches " + i + " at " + selector + " run tp @a[tag=SV_ctred] ~" + Format(pos[i][0]) + " ~" + Format(pos[i][1]) + " ~" + Format(pos[i][2]) + " ~" + Format(pos[i][3]) + " ~" + Format(pos[i][4]);
                                         fw.Write(cmd + "\n");
                                     }
                                     fw.Flush();
@@ -523,7 +523,7 @@ namespace AlviZa
                     return true;
                 }
             }
-            // With no match, move is a zeroed struct with a null ptfuncs. Callers must check the
+            // With no match, move is a zeroed struct with a null script. Callers must check the
             // return value before using it.
             move = default(Move);
             return false;

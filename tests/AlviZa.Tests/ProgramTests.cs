@@ -100,14 +100,14 @@ namespace AlviZa.Tests
         /// Makes a fresh working folder with the shipped visual/funcs/linear.py and each given JSON
         /// as visual/&lt;name&gt;.json.
         /// </summary>
-        private static string Folder(params (string name, string json)[] paths)
+        private static string Folder(params (string name, string json)[] files)
         {
             string folder = Directory.CreateTempSubdirectory("alviza").FullName;
             Directory.CreateDirectory(Path.Combine(folder, "visual", "funcs"));
             File.Copy(Path.Combine(AppContext.BaseDirectory, "linear.py"), Path.Combine(folder, "visual", "funcs", "linear.py"));
-            foreach (var path in paths)
+            foreach (var file in files)
             {
-                File.WriteAllText(Path.Combine(folder, "visual", path.name + ".json"), path.json);
+                File.WriteAllText(Path.Combine(folder, "visual", file.name + ".json"), file.json);
             }
             return folder;
         }
