@@ -4,7 +4,6 @@ using System.Linq;
 using System.IO;
 using System.Globalization;
 using Newtonsoft.Json.Linq;
-using IronPython;
 using IronPython.Hosting;
 using Microsoft.Scripting.Hosting;
 
@@ -133,7 +132,7 @@ namespace AlviZa
 
                                 Console.ForegroundColor = ConsoleColor.Blue;
                                 Console.WriteLine("尝试读取文件visual/" + input + ".json");
-                                JObject json = JObject.Parse(System.IO.File.ReadAllText("visual/" + input + ".json"));
+                                JObject json = JObject.Parse(File.ReadAllText("visual/" + input + ".json"));
 
                                 List<JToken> jsonevents = json["events"].ToList();
                                 Console.WriteLine("解析JSON中");
