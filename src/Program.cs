@@ -226,7 +226,6 @@ namespace AlviZa
                                     Directory.Delete("visual/output/" + input, true);
                                 }
                                 Directory.CreateDirectory("visual/output/" + input);
-                                string output = input;
                                 // Relative mode writes ~ offsets executed at the entity selector
                                 // in "o". Otherwise the sampled values are used as absolute
                                 // coordinates and angles.
@@ -247,10 +246,10 @@ namespace AlviZa
                                             count++;
                                             // The output folder was emptied above, so each file
                                             // holds only this run's lines.
-                                            fs = new FileStream("visual/output/" + output + "/0_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                                            fs = new FileStream("visual/output/" + input + "/0_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                                             fw = new StreamWriter(fs);
                                         }
-                                        string cmd = "execute if score $SV_timer_" + output + " SV_timer matches " + i + " at " + selector + " run tp @a[tag=SV_ctred] ~" + Format(pos[i][0]) + " ~" + Format(pos[i][1]) + " ~" + Format(pos[i][2]) + " ~" + Format(pos[i][3]) + " ~" + Format(pos[i][4]);
+                                        string cmd = "execute if score $SV_timer_" + input + " SV_timer matches " + i + " at " + selector + " run tp @a[tag=SV_ctred] ~" + Format(pos[i][0]) + " ~" + Format(pos[i][1]) + " ~" + Format(pos[i][2]) + " ~" + Format(pos[i][3]) + " ~" + Format(pos[i][4]);
                                         fw.Write(cmd + "\n");
                                     }
                                     fw.Flush();
@@ -269,13 +268,13 @@ namespace AlviZa
                                             fw?.Flush();
                                             fw?.Close();
                                             count++;
-                                            fs = new FileStream("visual/output/" + output + "/1_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                                            fs = new FileStream("visual/output/" + input + "/1_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                                             fw = new StreamWriter(fs);
                                         }
                                         // Level 1: line i routes the tick range of file 0_i, i.e.
                                         // i*depth to (i+1)*depth-1. Each 1_k file again groups
                                         // depth of these lines.
-                                        string cmd = "execute if score $SV_timer_" + output + " SV_timer matches " + i * depth + ".." + ((i + 1) * depth - 1) + " run function svisual:visual/output/" + output + "/0_" + i;
+                                        string cmd = "execute if score $SV_timer_" + input + " SV_timer matches " + i * depth + ".." + ((i + 1) * depth - 1) + " run function svisual:visual/output/" + input + "/0_" + i;
                                         fw.WriteLine(cmd);
                                     }
                                     fw.Flush();
@@ -291,12 +290,12 @@ namespace AlviZa
                                             fw?.Flush();
                                             fw?.Close();
                                             count++;
-                                            fs = new FileStream("visual/output/" + output + "/2_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                                            fs = new FileStream("visual/output/" + input + "/2_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                                             fw = new StreamWriter(fs);
                                         }
                                         // Each level multiplies the range width by depth. Here
                                         // line i covers depth^2 ticks and calls 1_i.
-                                        string cmd = "execute if score $SV_timer_" + output + " SV_timer matches " + i * depth * depth + ".." + ((i + 1) * depth * depth - 1) + " run function svisual:visual/output/" + output + "/1_" + i;
+                                        string cmd = "execute if score $SV_timer_" + input + " SV_timer matches " + i * depth * depth + ".." + ((i + 1) * depth * depth - 1) + " run function svisual:visual/output/" + input + "/1_" + i;
                                         fw.WriteLine(cmd);
                                     }
                                     fw.Flush();
@@ -312,10 +311,10 @@ namespace AlviZa
                                             fw?.Flush();
                                             fw?.Close();
                                             count++;
-                                            fs = new FileStream("visual/output/" + output + "/3_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                                            fs = new FileStream("visual/output/" + input + "/3_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                                             fw = new StreamWriter(fs);
                                         }
-                                        string cmd = "execute if score $SV_timer_" + output + " SV_timer matches " + i * depth * depth * depth + ".." + ((i + 1) * depth * depth * depth - 1) + " run function svisual:visual/output/" + output + "/2_" + i;
+                                        string cmd = "execute if score $SV_timer_" + input + " SV_timer matches " + i * depth * depth * depth + ".." + ((i + 1) * depth * depth * depth - 1) + " run function svisual:visual/output/" + input + "/2_" + i;
                                         fw.WriteLine(cmd);
                                     }
                                     fw.Flush();
@@ -331,13 +330,13 @@ namespace AlviZa
                                             fw?.Flush();
                                             fw?.Close();
                                             count++;
-                                            fs = new FileStream("visual/output/" + output + "/4_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                                            fs = new FileStream("visual/output/" + input + "/4_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                                             fw = new StreamWriter(fs);
                                         }
                                         // Level 4 ranges are depth^4 ticks wide. Because depth^5 >
                                         // time, the level-4 files always reduce to a single index
                                         // 4_0 for tick.mcfunction.
-                                        string cmd = "execute if score $SV_timer_" + output + " SV_timer matches " + i * depth * depth * depth * depth + ".." + ((i + 1) * depth * depth * depth * depth - 1) + " run function svisual:visual/output/" + output + "/3_" + i;
+                                        string cmd = "execute if score $SV_timer_" + input + " SV_timer matches " + i * depth * depth * depth * depth + ".." + ((i + 1) * depth * depth * depth * depth - 1) + " run function svisual:visual/output/" + input + "/3_" + i;
                                         fw.WriteLine(cmd);
                                     }
                                     fw.Flush();
@@ -349,15 +348,15 @@ namespace AlviZa
                                     // depth^5-wide ranges to the 4_ files.
                                     for (int i = 0; i <= max; i++)
                                     {
-                                        fs = new FileStream("visual/output/" + output + "/tick.mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                                        fs = new FileStream("visual/output/" + input + "/tick.mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                                         fw = new StreamWriter(fs);
-                                        string cmd = "execute if score $SV_timer_" + output + " SV_timer matches " + i * depth * depth * depth * depth * depth + ".." + ((i + 1) * depth * depth * depth * depth * depth - 1) + " run function svisual:visual/output/" + output + "/4_" + i;
+                                        string cmd = "execute if score $SV_timer_" + input + " SV_timer matches " + i * depth * depth * depth * depth * depth + ".." + ((i + 1) * depth * depth * depth * depth * depth - 1) + " run function svisual:visual/output/" + input + "/4_" + i;
                                         fw.WriteLine(cmd);
                                     }
                                     // Once the timer passes the last covered range, it is set to
                                     // -1. Because -1 matches no range, playback stops until
                                     // something resets the score.
-                                    fw.WriteLine("execute if score $SV_timer_" + output + " SV_timer matches " + ((max + 1) * depth * depth * depth * depth * depth) + ".. run scoreboard players set $SV_timer_" + output + " SV_timer -1");
+                                    fw.WriteLine("execute if score $SV_timer_" + input + " SV_timer matches " + ((max + 1) * depth * depth * depth * depth * depth) + ".. run scoreboard players set $SV_timer_" + input + " SV_timer -1");
                                     fw.Flush();
                                     fw.Close();
                                     fw = null;
@@ -375,12 +374,12 @@ namespace AlviZa
                                             fw?.Flush();
                                             fw?.Close();
                                             count++;
-                                            fs = new FileStream("visual/output/" + output + "/0_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                                            fs = new FileStream("visual/output/" + input + "/0_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                                             fw = new StreamWriter(fs);
                                         }
                                         // Absolute mode emits the sampled x y z rx ry directly,
                                         // with no anchor.
-                                        string cmd = "execute if score $SV_timer_" + output + " SV_timer matches " + i + " run tp @a[tag=SV_ctred] " + Format(pos[i][0]) + " " + Format(pos[i][1]) + " " + Format(pos[i][2]) + " " + Format(pos[i][3]) + " " + Format(pos[i][4]);
+                                        string cmd = "execute if score $SV_timer_" + input + " SV_timer matches " + i + " run tp @a[tag=SV_ctred] " + Format(pos[i][0]) + " " + Format(pos[i][1]) + " " + Format(pos[i][2]) + " " + Format(pos[i][3]) + " " + Format(pos[i][4]);
                                         fw.Write(cmd + "\n");
                                     }
                                     fw.Flush();
@@ -396,12 +395,12 @@ namespace AlviZa
                                             fw?.Flush();
                                             fw?.Close();
                                             count++;
-                                            fs = new FileStream("visual/output/" + output + "/1_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                                            fs = new FileStream("visual/output/" + input + "/1_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                                             fw = new StreamWriter(fs);
                                         }
                                         // The dispatch levels below mirror the relative branch;
                                         // only the level-0 tp lines differ.
-                                        string cmd = "execute if score $SV_timer_" + output + " SV_timer matches " + i * depth + ".." + ((i + 1) * depth - 1) + " run function svisual:visual/output/" + output + "/0_" + i;
+                                        string cmd = "execute if score $SV_timer_" + input + " SV_timer matches " + i * depth + ".." + ((i + 1) * depth - 1) + " run function svisual:visual/output/" + input + "/0_" + i;
                                         fw.WriteLine(cmd);
                                     }
                                     fw.Flush();
@@ -417,10 +416,10 @@ namespace AlviZa
                                             fw?.Flush();
                                             fw?.Close();
                                             count++;
-                                            fs = new FileStream("visual/output/" + output + "/2_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                                            fs = new FileStream("visual/output/" + input + "/2_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                                             fw = new StreamWriter(fs);
                                         }
-                                        string cmd = "execute if score $SV_timer_" + output + " SV_timer matches " + i * depth * depth + ".." + ((i + 1) * depth * depth - 1) + " run function svisual:visual/output/" + output + "/1_" + i;
+                                        string cmd = "execute if score $SV_timer_" + input + " SV_timer matches " + i * depth * depth + ".." + ((i + 1) * depth * depth - 1) + " run function svisual:visual/output/" + input + "/1_" + i;
                                         fw.WriteLine(cmd);
                                     }
                                     fw.Flush();
@@ -436,10 +435,10 @@ namespace AlviZa
                                             fw?.Flush();
                                             fw?.Close();
                                             count++;
-                                            fs = new FileStream("visual/output/" + output + "/3_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                                            fs = new FileStream("visual/output/" + input + "/3_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                                             fw = new StreamWriter(fs);
                                         }
-                                        string cmd = "execute if score $SV_timer_" + output + " SV_timer matches " + i * depth * depth * depth + ".." + ((i + 1) * depth * depth * depth - 1) + " run function svisual:visual/output/" + output + "/2_" + i;
+                                        string cmd = "execute if score $SV_timer_" + input + " SV_timer matches " + i * depth * depth * depth + ".." + ((i + 1) * depth * depth * depth - 1) + " run function svisual:visual/output/" + input + "/2_" + i;
                                         fw.WriteLine(cmd);
                                     }
                                     fw.Flush();
@@ -455,10 +454,10 @@ namespace AlviZa
                                             fw?.Flush();
                                             fw?.Close();
                                             count++;
-                                            fs = new FileStream("visual/output/" + output + "/4_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                                            fs = new FileStream("visual/output/" + input + "/4_" + count + ".mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                                             fw = new StreamWriter(fs);
                                         }
-                                        string cmd = "execute if score $SV_timer_" + output + " SV_timer matches " + i * depth * depth * depth * depth + ".." + ((i + 1) * depth * depth * depth * depth - 1) + " run function svisual:visual/output/" + output + "/3_" + i;
+                                        string cmd = "execute if score $SV_timer_" + input + " SV_timer matches " + i * depth * depth * depth * depth + ".." + ((i + 1) * depth * depth * depth * depth - 1) + " run function svisual:visual/output/" + input + "/3_" + i;
                                         fw.WriteLine(cmd);
                                     }
                                     fw.Flush();
@@ -468,13 +467,13 @@ namespace AlviZa
                                     count = -1;
                                     for (int i = 0; i <= max; i++)
                                     {
-                                        fs = new FileStream("visual/output/" + output + "/tick.mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                                        fs = new FileStream("visual/output/" + input + "/tick.mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                                         fw = new StreamWriter(fs);
-                                        string cmd = "execute if score $SV_timer_" + output + " SV_timer matches " + i * depth * depth * depth * depth * depth + ".." + ((i + 1) * depth * depth * depth * depth * depth - 1) + " run function svisual:visual/output/" + output + "/4_" + i;
+                                        string cmd = "execute if score $SV_timer_" + input + " SV_timer matches " + i * depth * depth * depth * depth * depth + ".." + ((i + 1) * depth * depth * depth * depth * depth - 1) + " run function svisual:visual/output/" + input + "/4_" + i;
                                         fw.WriteLine(cmd);
                                     }
                                     // The same end-of-path reset as in the relative branch.
-                                    fw.WriteLine("execute if score $SV_timer_" + output + " SV_timer matches " + ((max + 1) * depth * depth * depth * depth * depth) + ".. run scoreboard players set $SV_timer_" + output + " SV_timer -1");
+                                    fw.WriteLine("execute if score $SV_timer_" + input + " SV_timer matches " + ((max + 1) * depth * depth * depth * depth * depth) + ".. run scoreboard players set $SV_timer_" + input + " SV_timer -1");
                                     fw.Flush();
                                     fw.Close();
                                     fw = null;
